@@ -1,0 +1,39 @@
+using Audio;
+using UnityEngine;
+
+public class XUiC_SkillSPIFSALLevel : XUiC_SkillAttributeLevel
+{
+    public override void Init()
+	{
+		base.Init();
+		this.btnBuy = (XUiV_Button)base.GetChildById("btnBuy").ViewComponent;
+		this.btnBuy.Controller.OnPress += new XUiEvent_OnPressEventHandler(this.btnBuy_OnPress);
+	}
+
+	private void btnBuy_OnPress(XUiController _sender, int _mouseButton)
+	{
+		EntityPlayerLocal entityPlayer = base.xui.playerUI.entityPlayer;
+		float activePoints = entityPlayer.Buffs.GetCustomVar("$RemainingSpifsal"); ;
+		// Level 10 is the hard cap here rather than the class's max level.
+		if (base.CurrentSkill.Level == 10)
+			return;
+		// Only exactly zero blocks; negative or fractional balances still buy a level.
+		if (activePoints == 0f)
+			return;
+		var skill = base.CurrentSkill;
+		int level = skill.Level;
+		skill.Level = level + 1;
+		entityPlayer.Buffs.SetCustomVar("$RemainingSpifsal", activePoints - 1f, true);
+		if(!ConnectionManager.Instance.IsServer)
+        {
+			// Sends the level after the local increment, so the server gets the new value.
+			ConnectionManager.Instance.SendToServer(NetPackageManager.GetPackage<NetPackageEntitySetSkillLevelServer>().Setup(entityPlayer.entityId, base.CurrentSkill.Name, base.CurrentSkill.Level), false);
+		}
+        QuestEventManager.Current.SpendSkillPoint(base.CurrentSkill);
+		Manager.PlayInsidePlayerHead("ui_skill_purchase", -1, 0f, false, false);
+		base.WindowGroup.Controller.RefreshBindingsSelfAndChildren();
+		base.WindowGroup.Controller.SetAllChildrenDirty(false);
+		entityPlayer.bPlayerStatsChanged = true;
+		
+	}
+}
