@@ -5,6 +5,8 @@ using UnityEngine;
 
 namespace DynamicMagazineItemsFromMods
 {
+	using Harmony = HarmonyLib.Harmony;
+
 	public class MagOverrideMod : IModApi
 	{
 		public void InitMod(Mod _) => Loader.Init();
