@@ -1,4 +1,3 @@
-using System.Linq;
 using Platform;
 using Xunit;
 
@@ -98,7 +97,7 @@ public class DroneTests : GameTest
         droneItem.ExecuteAction(use, true);
         new ItemActionSpawnTurret { entityClassId = 101 }.ExecuteAction(use, true);
         new ItemActionSpawnTurret { entityToSpawn = "noSuchClass" }.ExecuteAction(use, true);
-        Assert.Single(Log.Split('\n'), l => l.Contains("Spawned entity class 100"));
+        Assert.Equal(1, Logged("Spawned entity class 100"));
         Assert.Contains("Spawned entity class 101", Log);
         Assert.Contains("Spawned entity class 0 (noSuchClass)", Log);
     }

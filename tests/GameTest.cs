@@ -30,6 +30,8 @@ public abstract class GameTest : IDisposable
 
     protected string Log => log.ToString();
 
+    protected int Logged(string _text) => Log.Split('\n').Count(l => l.Contains(_text));
+
     protected static string Metadata(string _key) =>
         typeof(GameTest).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == _key).Value;
 
