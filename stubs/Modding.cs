@@ -107,14 +107,15 @@ public class SdtdConsole
         {
             return;
         }
-        var commandType = Mod.Loaded.SelectMany(m => m.Assembly.GetTypes())
+        var command = Mod.Loaded.SelectMany(m => m.Assembly.GetTypes())
             .Where(t => typeof(ConsoleCmdAbstract).IsAssignableFrom(t) && !t.IsAbstract)
-            .FirstOrDefault(t => ((ConsoleCmdAbstract)Activator.CreateInstance(t)).getCommands().Contains(words[0]));
-        if (commandType == null)
+            .Select(t => (ConsoleCmdAbstract)Activator.CreateInstance(t))
+            .FirstOrDefault(c => c.getCommands().Contains(words[0]));
+        if (command == null)
         {
             Output("*** ERROR: unknown command '" + words[0] + "'");
             return;
         }
-        ((ConsoleCmdAbstract)Activator.CreateInstance(commandType)).Execute(words.Skip(1).ToList(), new CommandSenderInfo());
+        command.Execute(words.Skip(1).ToList(), new CommandSenderInfo());
     }
 }
