@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Xml.Linq;
 using UnityEngine;
 
@@ -27,7 +28,7 @@ public class MinEventActionChangeWeather : MinEventActionRemoveBuff
             if (fogColor == "clear")
                 SkyManager.SetFogDebugColor(Color.grey);
             else
-                SkyManager.SetFogDebugColor(new Color(float.Parse(aFogColor[0]), float.Parse(aFogColor[1]), float.Parse(aFogColor[2])));
+                SkyManager.SetFogDebugColor(new Color(float.Parse(aFogColor[0], CultureInfo.InvariantCulture), float.Parse(aFogColor[1], CultureInfo.InvariantCulture), float.Parse(aFogColor[2], CultureInfo.InvariantCulture)));
         }
         // Only positive wind is applied, so the -1 lower bound of the clamp never takes effect;
         // 250 becomes 200.
@@ -50,9 +51,9 @@ public class MinEventActionChangeWeather : MinEventActionRemoveBuff
         XName name = _attribute.Name;
         if (name == null) { }
         else if (name == "fogColor") { this.fogColor = _attribute.Value; return true; }
-        else if (name == "windForce") { this.windForce = float.Parse(_attribute.Value); return true; }
-        else if (name == "rain") { this.rain = float.Parse(_attribute.Value); return true; }
-        else if (name == "clouds") { this.clouds = float.Parse(_attribute.Value); return true; }
+        else if (name == "windForce") { this.windForce = float.Parse(_attribute.Value, CultureInfo.InvariantCulture); return true; }
+        else if (name == "rain") { this.rain = float.Parse(_attribute.Value, CultureInfo.InvariantCulture); return true; }
+        else if (name == "clouds") { this.clouds = float.Parse(_attribute.Value, CultureInfo.InvariantCulture); return true; }
 
         return false;
     }

@@ -30,7 +30,7 @@ namespace UnityEngine
 
         public static Color grey => new Color(0.5f, 0.5f, 0.5f);
 
-        public override string ToString() => $"RGB({r}, {g}, {b})";
+        public override string ToString() => System.FormattableString.Invariant($"RGB({r}, {g}, {b})");
     }
 
     /// <summary>

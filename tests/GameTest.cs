@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -16,6 +17,7 @@ public abstract class GameTest : IDisposable
 
     private readonly StringWriter log = new StringWriter();
     private readonly TextWriter console = Console.Out;
+    private readonly CultureInfo culture = CultureInfo.CurrentCulture;
 
     protected GameTest()
     {
@@ -38,5 +40,6 @@ public abstract class GameTest : IDisposable
     public void Dispose()
     {
         Console.SetOut(console);
+        CultureInfo.CurrentCulture = culture;
     }
 }

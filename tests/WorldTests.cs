@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Xml.Linq;
 using HarmonyLib;
 using UnityEngine;
@@ -47,6 +48,11 @@ public class WorldTests : GameTest
     [Fact]
     public void ChangeWeatherForcesWhatItWasGiven()
     {
+        // A locale with a decimal comma still reads the XML's decimal points.
+        var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+        comma.NumberFormat.NumberDecimalSeparator = ",";
+        comma.NumberFormat.NumberGroupSeparator = ".";
+        CultureInfo.CurrentCulture = comma;
         var storm = new MinEventActionChangeWeather();
         foreach (var (name, value) in new[] { ("fogColor", "0.1,0.2,0.3"), ("windForce", "250"), ("rain", "0.5"), ("clouds", "2"), ("buff", "b") })
         {
