@@ -17,8 +17,8 @@ public class XUiC_SkillSPIFSALLevel : XUiC_SkillAttributeLevel
 		// Level 10 is the hard cap here rather than the class's max level.
 		if (base.CurrentSkill.Level == 10)
 			return;
-		// Only exactly zero blocks; negative or fractional balances still buy a level.
-		if (activePoints == 0f)
+		// A balance under one point, fractional or negative, cannot buy a level.
+		if (activePoints < 1f)
 			return;
 		var skill = base.CurrentSkill;
 		int level = skill.Level;

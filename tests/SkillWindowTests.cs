@@ -72,11 +72,11 @@ public class SkillWindowTests : GameTest
         var level = group.AddChild(new XUiC_SkillSPIFSALLevel { CurrentSkill = skill });
         var button = BuyButton(level);
         group.Init();
-        player.Buffs.SetCustomVar("$RemainingSpifsal", 0.5f, true);
+        player.Buffs.SetCustomVar("$RemainingSpifsal", 1.5f, true);
         button.Pressed(0);
 
         Assert.Equal(10, skill.Level);
-        Assert.Equal(-0.5f, player.Buffs.GetCustomVar("$RemainingSpifsal"));
+        Assert.Equal(0.5f, player.Buffs.GetCustomVar("$RemainingSpifsal"));
         Assert.True(player.bPlayerStatsChanged && level.IsDirty);
         foreach (var line in new[] { "Sent to server: NetPackageEntitySetSkillLevelServer(3, perkSpifsal, 10)", "Skill point spent on perkSpifsal",
             "Sound ui_skill_purchase", "Bindings refreshed: XUiController" })
@@ -85,8 +85,8 @@ public class SkillWindowTests : GameTest
         }
 
         button.Pressed(0);
+        // The 0.5 left cannot buy a level.
         skill.Level = 4;
-        player.Buffs.SetCustomVar("$RemainingSpifsal", 0f, true);
         button.Pressed(0);
         Assert.Equal(4, skill.Level);
     }
