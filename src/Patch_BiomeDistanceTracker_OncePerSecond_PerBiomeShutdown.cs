@@ -12,6 +12,7 @@ public class Patch_BiomeDistanceTracker_OncePerSecond_PerBiomeShutdown
     private static Vector3 _lastPos;
     private static bool _hasLastPos;
 
+    private static EntityPlayerLocal _player;
     private static string _lastBiome;
     private static float _lastSampleTime;
     private static bool _initChecked;
@@ -53,13 +54,23 @@ public class Patch_BiomeDistanceTracker_OncePerSecond_PerBiomeShutdown
         if (__instance == null || gm == null || gm.World == null)
             return;
 
-        // Runs once per process because the flag is static; it restores the disabled state from
-        // saved cvars.
+        // Another player, as after loading another save, starts over from its own cvars and a new
+        // baseline.
+        if (__instance != _player)
+        {
+            _player = __instance;
+            _initChecked = false;
+            _hasLastPos = false;
+        }
+
+        // Runs once per player; it restores the disabled state from saved cvars.
         if (!_initChecked)
         {
             for (int i = 0; i < Tracked.Length; i++)
             {
                 var b = Tracked[i];
+                b.disabled = false;
+                b.remainder = 0f;
                 if (__instance.GetCVar(b.offCvar) > 0f || __instance.GetCVar(b.distCvar) >= SHUTDOWN_METERS)
                 {
                     b.disabled = true;

@@ -130,6 +130,13 @@ public class WorldTests : GameTest
         player.SetCVar("player_m_desert", 10f);
         MoveAt(player, 1001f, 5f, 0f, 0f);
         Assert.Equal(10f, player.GetCVar("player_m_desert"));
+
+        // The player of another save is read afresh and starts a new baseline.
+        var next = new EntityPlayerLocal();
+        next.SetCVar("player_m_desert", 10f);
+        MoveAt(next, 1002f, 500f, 0f, 0f);
+        MoveAt(next, 1003f, 505f, 0f, 0f);
+        Assert.Equal(15f, next.GetCVar("player_m_desert"));
     }
 
     [Fact]
