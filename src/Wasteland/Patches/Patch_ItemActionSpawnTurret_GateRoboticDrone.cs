@@ -72,8 +72,12 @@ namespace Wasteland.Patches
                     return false;
 
                 // Preserve vanilla's client-delegate behavior (host handles spawn; we just add listener).
+                // Removed first, so a repeated use leaves one listener and not one a use.
                 if (!SingletonMonoBehaviour<ConnectionManager>.Instance.IsServer)
+                {
+                    GameManager.Instance.World.EntityLoadedDelegates -= EntityDrone.OnClientSpawnRemote;
                     GameManager.Instance.World.EntityLoadedDelegates += EntityDrone.OnClientSpawnRemote;
+                }
 
                 // Allowed: let vanilla spawn the drone.
                 return true;
