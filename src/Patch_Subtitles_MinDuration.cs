@@ -2,7 +2,7 @@ using HarmonyLib;
 using UnityEngine;
 
 [HarmonyPatch(typeof(XUiC_SubtitlesDisplay))]
-public static class Patch_Subtitles_MinDuration_1
+public static class Patch_Subtitles_MinDuration
 {
     [HarmonyPrefix]
     [HarmonyPatch(nameof(XUiC_SubtitlesDisplay.DisplaySubtitle))]
