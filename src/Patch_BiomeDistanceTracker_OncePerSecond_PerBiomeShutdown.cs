@@ -133,24 +133,24 @@ public class Patch_BiomeDistanceTracker_OncePerSecond_PerBiomeShutdown
             if (b.disabled || b.pendingWhole <= 0)
                 continue;
 
-            float totalBarded = __instance.GetCVar(b.distCvar);
-            if (totalBarded < SHUTDOWN_METERS)
+            float totalMeters = __instance.GetCVar(b.distCvar);
+            if (totalMeters < SHUTDOWN_METERS)
             {
                 // Clamps the addition so the stat stops exactly at the cap: with 5048 stored and 5
                 // pending, only 2 are added.
-                int roomLeft = Mathf.Max(0, SHUTDOWN_METERS - Mathf.FloorToInt(totalBarded));
+                int roomLeft = Mathf.Max(0, SHUTDOWN_METERS - Mathf.FloorToInt(totalMeters));
                 int add = b.pendingWhole > roomLeft ? roomLeft : b.pendingWhole;
                 if (add > 0)
                 {
-                    totalBarded += add;
-                    __instance.SetCVar(b.distCvar, Mathf.Floor(totalBarded));
+                    totalMeters += add;
+                    __instance.SetCVar(b.distCvar, Mathf.Floor(totalMeters));
                     changed = true;
                 }
             }
             // Cleared even when clamped, so metres beyond the cap are discarded.
             b.pendingWhole = 0;
 
-            if (totalBarded >= SHUTDOWN_METERS && !b.disabled)
+            if (totalMeters >= SHUTDOWN_METERS && !b.disabled)
             {
                 b.disabled = true;
                 __instance.SetCVar(b.offCvar, 1f);

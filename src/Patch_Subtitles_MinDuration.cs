@@ -21,8 +21,8 @@ public static class Patch_Subtitles_MinDuration
 
             // Duration floored at 0.001 plus 0.001, so zero or negative input still shows for
             // 0.002 seconds.
-            float num = Mathf.Max(duration, 0.001f) + 0.001f; // tiny buffer
-            subtitleDisplay.SetSubtitle(speakerText, contentText, num, centerAlign);
+            float shownDuration = Mathf.Max(duration, 0.001f) + 0.001f; // tiny buffer
+            subtitleDisplay.SetSubtitle(speakerText, contentText, shownDuration, centerAlign);
 
             // clear the current tooltip
             if (GameManager.Instance.World != null)

@@ -50,8 +50,8 @@ namespace Wasteland.VehicleAlerts
 
                 // The message is built from the sent name alone, so an empty name still produces a
                 // tooltip.
-                string nice = m_displayName + " is taking damage!";
-                GameManager.ShowTooltip(lp, nice);
+                string msg = m_displayName + " is taking damage!";
+                GameManager.ShowTooltip(lp, msg);
             }
             catch (Exception ex) { VDNDebug.Msg("Client ProcessPackage exception: " + ex); }
         }
