@@ -44,13 +44,11 @@ public class MinEventActionChangeWeather : MinEventActionRemoveBuff
     {
         // Base attributes are tried first, so a name the base class accepts never reaches the
         // checks below.
-        bool flag = base.ParseXmlAttribute(_attribute);
-        if (flag)
+        if (base.ParseXmlAttribute(_attribute))
             return true;
 
         XName name = _attribute.Name;
-        if (name == null) { }
-        else if (name == "fogColor") { this.fogColor = _attribute.Value; return true; }
+        if (name == "fogColor") { this.fogColor = _attribute.Value; return true; }
         else if (name == "windForce") { this.windForce = float.Parse(_attribute.Value, CultureInfo.InvariantCulture); return true; }
         else if (name == "rain") { this.rain = float.Parse(_attribute.Value, CultureInfo.InvariantCulture); return true; }
         else if (name == "clouds") { this.clouds = float.Parse(_attribute.Value, CultureInfo.InvariantCulture); return true; }

@@ -7,22 +7,20 @@ public class XUiC_SkillSPIFSALLevel : XUiC_SkillAttributeLevel
 	{
 		base.Init();
 		this.btnBuy = (XUiV_Button)base.GetChildById("btnBuy").ViewComponent;
-		this.btnBuy.Controller.OnPress += new XUiEvent_OnPressEventHandler(this.btnBuy_OnPress);
+		this.btnBuy.Controller.OnPress += this.btnBuy_OnPress;
 	}
 
 	private void btnBuy_OnPress(XUiController _sender, int _mouseButton)
 	{
 		EntityPlayerLocal entityPlayer = base.xui.playerUI.entityPlayer;
-		float activePoints = entityPlayer.Buffs.GetCustomVar("$RemainingSpifsal"); ;
+		float activePoints = entityPlayer.Buffs.GetCustomVar("$RemainingSpifsal");
 		// Level 10 is the hard cap here rather than the class's max level.
 		if (base.CurrentSkill.Level == 10)
 			return;
 		// A balance under one point, fractional or negative, cannot buy a level.
 		if (activePoints < 1f)
 			return;
-		var skill = base.CurrentSkill;
-		int level = skill.Level;
-		skill.Level = level + 1;
+		base.CurrentSkill.Level++;
 		entityPlayer.Buffs.SetCustomVar("$RemainingSpifsal", activePoints - 1f, true);
 		if(!ConnectionManager.Instance.IsServer)
         {

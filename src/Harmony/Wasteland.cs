@@ -17,7 +17,7 @@ namespace Harmony
         /// </summary>
         public void InitMod(Mod _modInstance)
         {
-            Log.Out(" Loading Patch: " + GetType()?.ToString());
+            Log.Out(" Loading Patch: " + GetType());
 
             // Target all Harmony annotations in this assembly
             var harmony = new HarmonyLib.Harmony(GetType().ToString());

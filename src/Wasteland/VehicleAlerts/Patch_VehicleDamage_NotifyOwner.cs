@@ -96,7 +96,7 @@ namespace Wasteland.VehicleAlerts
         {
             // Resolve owner via reflection fallbacks
             PlatformUserIdentifierAbs owner;
-            bool gotOwner = TryGetOwnerId(veh, out owner);
+            TryGetOwnerId(veh, out owner);
 
             // 1) Resolve target client by steam/epic owner
             ClientInfo client = null;

@@ -53,9 +53,8 @@ namespace Wasteland.Workstations
             if (rqi != null && rqi.Recipe != null && rqi.Multiplier > 0)
             {
                 // Shorten CraftingTimeLeft by 'extra'
-                var newLeft = rqi.CraftingTimeLeft - extra;
                 // Can go below zero; the value is not clamped here.
-                rqi.CraftingTimeLeft = newLeft;
+                rqi.CraftingTimeLeft -= extra;
             }
         }
 
