@@ -89,7 +89,7 @@ namespace DynamicMagazineItemsFromMods
 
         // --------- RELOAD HOOKS ---------
 
-        // 1) Gate the initial request
+        // Gate the initial request
         public static bool RequestReload_Prefix(ItemActionRanged __instance, ItemActionRanged.ItemActionDataRanged _adr)
         {
             // With no data we let the original decide instead of blocking the reload.
@@ -106,7 +106,7 @@ namespace DynamicMagazineItemsFromMods
             return true;
         }
 
-        // 2) Gate the actual reload routine
+        // Gate the actual reload routine
         public static bool ReloadGun_Prefix(ItemActionRanged __instance, ItemActionData _actionData)
         {
             var holder = _actionData?.invData?.holdingEntity;
@@ -136,7 +136,7 @@ namespace DynamicMagazineItemsFromMods
             return true;
         }
 
-        // 3) Safety client RPC path
+        // Safety client RPC path
         public static bool ItemReloadServer_Prefix(GameManager __instance, int _entityId)
         {
             // Any exception lets the original RPC through; this gate only ever blocks when the

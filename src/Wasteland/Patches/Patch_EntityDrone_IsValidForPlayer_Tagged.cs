@@ -44,14 +44,14 @@ namespace Wasteland.Patches
                     if (!(EntityClass.list != null && EntityClass.list.TryGetValue(od.ClassId, out var ecClass)) || ecClass == null)
                         continue;
 
-                    // A) Known class names
+                    // Known class names
                     string cls = ecClass.entityClassName ?? string.Empty;
                     // Any single owned drone blocks, which caps each player at one deployed drone.
                     for (int i = 0; i < DroneClassNames.Length; i++)
                         if (string.Equals(cls, DroneClassNames[i], StringComparison.OrdinalIgnoreCase))
                         { ShowBlock(localPlayer); __result = false; return false; }
 
-                    // B) Dynamic properties tags
+                    // Dynamic properties tags
                     //    Look for "roboticDrone" OR a boolean-ish flag like IsRoboticDrone = true
                     object dyn = GetDynProps(ecClass);
                     if (dyn == null) continue;

@@ -120,13 +120,13 @@ namespace Wasteland.Patches
             if (!(EntityClass.list != null && EntityClass.list.TryGetValue(classId, out var ecClass)) || ecClass == null)
                 return false;
 
-            // A) Exact known names (fast path)
+            // Exact known names (fast path)
             string cls = ecClass.entityClassName ?? string.Empty;
             for (int i = 0; i < DroneClassNames.Length; i++)
                 if (string.Equals(cls, DroneClassNames[i], StringComparison.OrdinalIgnoreCase))
                     return true;
 
-            // B) Dynamic properties: Tags includes "roboticDrone" OR IsRoboticDrone=true
+            // Dynamic properties: Tags includes "roboticDrone" OR IsRoboticDrone=true
             object dyn = GetDynProps(ecClass);
             if (dyn != null)
             {

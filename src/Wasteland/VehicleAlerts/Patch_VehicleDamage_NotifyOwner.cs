@@ -98,7 +98,7 @@ namespace Wasteland.VehicleAlerts
             PlatformUserIdentifierAbs owner;
             TryGetOwnerId(veh, out owner);
 
-            // 1) Resolve target client by steam/epic owner
+            // Resolve target client by steam/epic owner
             ClientInfo client = null;
 
             if (owner != null)
@@ -107,10 +107,10 @@ namespace Wasteland.VehicleAlerts
             }
 
 
-            // 3) Prepare the display name
+            // Prepare the display name
             string vehName = GetVehicleDisplayName(veh);
 
-            // 4) Send packet or notify fallback
+            // Send packet or notify fallback
             if (client != null)
             {
                 // Queue packet for the owner's client
